@@ -1,4 +1,5 @@
 using Intuit.Spc.Authorization.Internal.Tracing;
+using Intuit.Spc.Authorization.UX;
 using System;
 using System.Windows;
 using System.Windows.Controls;
