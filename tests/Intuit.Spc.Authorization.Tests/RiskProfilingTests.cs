@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Intuit.Spc.Authorization.Tests
 {
+    [Collection(TestIdentityService.CollectionName)]
     public class RiskProfilingTests
     {
         [Fact]

@@ -441,8 +441,8 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 				// Create a directory to store the data if it didn't exist yet
 				Directory.CreateDirectory(Path.GetDirectoryName(writePath));
 
-				// Open or create file
-				using (var fileStream = new FileStream(writePath, FileMode.OpenOrCreate))
+				// Create or overwrite file, so no tail of a longer earlier save is left behind
+				using (var fileStream = new FileStream(writePath, FileMode.Create))
 				{
 					// Write the data
 					await fileStream.WriteAsync(data, 0, data.Length);

@@ -57,9 +57,16 @@ namespace Intuit.Spc.Authorization.Internal.Tracing
 
         // The mutex is global so that every process, of any user, serializes its writes to the
         // shared log.
-        using (AcquireLogAccessMutex())
+        using (Mutex logAccessMutex = AcquireLogAccessMutex())
         {
-          File.AppendAllText(fileDestination, record);
+          try
+          {
+            File.AppendAllText(fileDestination, record);
+          }
+          finally
+          {
+            logAccessMutex.ReleaseMutex();
+          }
         }
       }
       catch (Exception e)
@@ -72,7 +79,8 @@ namespace Intuit.Spc.Authorization.Internal.Tracing
 
     private void RollLogFiles()
     {
-      using (AcquireLogAccessMutex())
+      using (Mutex logAccessMutex = AcquireLogAccessMutex())
+      try
       {
         var logFileLocation = Path.Combine(Location, BaseFileName);
         var logFileSuffix1Location = Path.Combine(Location, BaseFileName + ".1");
@@ -101,10 +109,14 @@ namespace Intuit.Spc.Authorization.Internal.Tracing
           File.Move(logFileLocation, logFileSuffix1Location);
         }
       }
+      finally
+      {
+        logAccessMutex.ReleaseMutex();
+      }
     }
 
     /// <summary>
-    /// The caller must release and dispose the mutex; using only disposes it. Access is granted to
+    /// The caller must release and dispose the mutex. Access is granted to
     /// everyone so other accounts can open it.
     /// </summary>
     private static Mutex AcquireLogAccessMutex()

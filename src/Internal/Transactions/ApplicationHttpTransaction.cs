@@ -128,9 +128,9 @@ namespace Intuit.Spc.Authorization.Internal.Transactions
         /// <summary>
         /// The argument must be a WebException, or the cast throws InvalidCastException.
         /// </summary>
-        public void HandleResponse(Exception exception)
+        public Task HandleResponse(Exception exception)
         {
-            HandleResponse((WebException)exception);
+            return HandleResponseAsync((WebException)exception);
         }
 
         public async Task HandleResponseAsync(WebException webException)

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using Intuit.Spc.Authorization.Internal.Native;
 using Intuit.Spc.Authorization.Internal.Tracing;
@@ -15,10 +16,17 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
         #region methods
 
         /// <summary>
-        /// Base address of the OAuth server for the given environment.
+        /// Base address of the OAuth server for the given environment, unless the appSettings key
+        /// Intuit.Spc.Authorization.OAuthServerBaseUrl gives one.
         /// </summary>
         public static Uri GetOAuthServerBaseUrl(IdentityEnvironment identityEnvironment)
         {
+            string configuredBaseUrl = ConfigurationManager.AppSettings["Intuit.Spc.Authorization.OAuthServerBaseUrl"];
+            if (!string.IsNullOrEmpty(configuredBaseUrl))
+            {
+                return new Uri(configuredBaseUrl);
+            }
+
             switch (identityEnvironment)
             {
                 case IdentityEnvironment.Performance:

@@ -42,6 +42,7 @@ namespace Intuit.Spc.Authorization.Internal.Transactions.RequestAccessToken
             var httpRequestMessage = new HttpRequestMessage();
             httpRequestMessage.RequestUri = new Uri(baseUrl, "oauth2/v1/tokens/bearer");
             AttachDefaultHeaders(httpRequestMessage);
+            AttachRiskProfilingHeaders(httpRequestMessage);
             httpRequestMessage.Headers.Authorization = await LoadClientBasicAuthorizationHeaderAsync();
             httpRequestMessage.Method = HttpMethod.Post;
 
