@@ -24,7 +24,7 @@ namespace Intuit.Spc.Authorization.Tests
             clientContext.SessionPolicy = new SessionPolicy { MaxIdleTimeUntilAutomaticSignOut = TimeSpan.FromSeconds(2) };
 
             Assert.Same(automaticSignOut, await Task.WhenAny(automaticSignOut, Task.Delay(TimeSpan.FromSeconds(20))));
-            Assert.Equal(AutomaticSignOutReason.MaxIdleTimeExceeded, automaticSignOut.Result);
+            Assert.Equal(AutomaticSignOutReason.MaxIdleTimeExceeded, await automaticSignOut);
             Assert.Equal(AuthorizationState.SignedOut, (await clientContext.CheckAuthorizationAsync()).AuthorizationState);
         }
 
@@ -47,7 +47,7 @@ namespace Intuit.Spc.Authorization.Tests
             clientContext.SessionPolicy = new SessionPolicy { OfflineMaxTimeUntilAutomaticSignOut = TimeSpan.FromSeconds(1) };
 
             Assert.Same(automaticSignOut, await Task.WhenAny(automaticSignOut, Task.Delay(TimeSpan.FromSeconds(20))));
-            Assert.Equal(AutomaticSignOutReason.OfflineMaxTimeExceeded, automaticSignOut.Result);
+            Assert.Equal(AutomaticSignOutReason.OfflineMaxTimeExceeded, await automaticSignOut);
             Assert.Equal(AuthorizationState.SignedOut, (await clientContext.CheckAuthorizationAsync()).AuthorizationState);
         }
     }

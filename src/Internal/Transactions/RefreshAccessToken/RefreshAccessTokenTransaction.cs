@@ -20,13 +20,8 @@ namespace Intuit.Spc.Authorization.Internal.Transactions.RefreshAccessToken
 
         public override async Task<HttpRequestMessage> GenerateRequestAsync(Uri baseUrl)
         {
-            var httpRequestMessage = new HttpRequestMessage();
-            httpRequestMessage.RequestUri = new Uri(baseUrl, "oauth2/v1/tokens/bearer");
-            AttachDefaultHeaders(httpRequestMessage);
-            AttachRiskProfilingHeaders(httpRequestMessage);
-            httpRequestMessage.Headers.Authorization = await LoadClientBasicAuthorizationHeaderAsync();
-            httpRequestMessage.Method = HttpMethod.Post;
-
+            // The base request carries the headers and client credentials; only its content differs.
+            var httpRequestMessage = await base.GenerateRequestAsync(baseUrl);
             var refreshToken = await SecureDataAccessor.RetrieveRefreshTokenAsync();
             var contentText = "grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken);
             httpRequestMessage.Content = new StringContent(contentText, Encoding.UTF8, "application/x-www-form-urlencoded");
