@@ -51,12 +51,21 @@ namespace Intuit.Spc.Authorization
 
         private static void AppConfigChanged(object sender, FileSystemEventArgs e)
         {
-            // Without the refresh, AppSettings would keep returning the cached values and the new
-            // level would not be seen.
-            ConfigurationManager.RefreshSection("appSettings");
-            LoadConfiguration();
-            // Resets the trace source so the reloaded level takes effect.
-            CustomTraceSource.Reset();
+            // Runs on a watcher thread, where an exception would end the process: a level that
+            // cannot be read, or a file still being written, keeps the current level.
+            try
+            {
+                // Without the refresh, AppSettings would keep returning the cached values and the new
+                // level would not be seen.
+                ConfigurationManager.RefreshSection("appSettings");
+                LoadConfiguration();
+                // Resets the trace source so the reloaded level takes effect.
+                CustomTraceSource.Reset();
+            }
+            catch (Exception exception)
+            {
+                CustomTraceSource.Instance.Error(exception);
+            }
         }
         /// <summary>
         /// Defines the kind of logging messages to log.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Threading.Tasks;
 using Xunit;
@@ -22,6 +23,24 @@ namespace Intuit.Spc.Authorization.Tests
             Assert.Equal("Bearer " + result.AuthenticationHeaderValue.Parameter, result.WebRequestAuthorizationHeaders[HttpRequestHeader.Authorization]);
             var response = await TestIdentityService.GetResourceAsync(result.AuthenticationHeaderValue);
             Assert.Equal(TestIdentityService.Username, await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task SignInWorksUnderCulturesWithoutRegion()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                foreach (var cultureName in new[] { "en", "" })
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo(cultureName);
+                    await TestIdentityService.SignInAsync();
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -131,18 +131,18 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 				// Determine the current file path
 				var oldFilePath = DetermineSecureDataFilePath();
 
-				// Ensure it exists
-				if (!File.Exists(oldFilePath))
-				{
-					// Nothing to upodate
-					return;
-				}
-
 				// Save new value
 				AuthorizedIdentitySlot = newValue;
 
-				// Determine the new file path
+				// Determine the new file path, where later saves go
 				var newFilePath = DetermineSecureDataFilePath(false);
+
+				// Ensure it exists
+				if (!File.Exists(oldFilePath))
+				{
+					// Nothing to move
+					return;
+				}
 
 				// Ensure they are different'
 				if (newFilePath == oldFilePath)

@@ -97,6 +97,10 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 				{
 					return InternalAuthorizationState.RefreshAccessTokenRequired;
 				}
+				else if (secureDataElement.SignedInOffline)
+				{
+					return InternalAuthorizationState.SignedInOffline;
+				}
 				else
 				{
 					return InternalAuthorizationState.SignedOut;
@@ -296,10 +300,16 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 					secureDataElement.RefreshTokenValidEndDateTime = utcNow.AddSeconds(refreshTokenDurationOverrideInSeconds.Value);
 					secureDataElement.LastRefreshTokenDuration = TimeSpan.FromSeconds(refreshTokenDurationOverrideInSeconds.Value);
 				}
-				else
+				else if (refreshTokenDurationInSeconds.HasValue)
 				{
 					secureDataElement.RefreshTokenValidEndDateTime = utcNow.AddSeconds(refreshTokenDurationInSeconds.Value);
 					secureDataElement.LastRefreshTokenDuration = TimeSpan.FromSeconds(refreshTokenDurationInSeconds.Value);
+				}
+				else
+				{
+					// Without a duration the end is unknown, so the refresh token is not counted as valid
+					secureDataElement.RefreshTokenValidEndDateTime = null;
+					secureDataElement.LastRefreshTokenDuration = null;
 				}
 			}
 

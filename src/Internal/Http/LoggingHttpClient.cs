@@ -33,8 +33,9 @@ namespace Intuit.Spc.Authorization.Internal.Http
                 CustomTraceSource.Instance.Info(requestMessageString);
 
                 // Request headers are copied onto the client's default headers because GetAsync,
-                // PostAsync and PutAsync take only a URI and content, not the message itself.
-                HttpClient httpClient = new HttpClient();
+                // PostAsync and PutAsync take only a URI and content, not the message itself. The
+                // client, and its connections, are disposed once the buffered response is read.
+                using HttpClient httpClient = new HttpClient();
                 foreach (var requestHeader in httpRequestMessage.Headers)
                 {
                     httpClient.DefaultRequestHeaders.Add(requestHeader.Key, requestHeader.Value);

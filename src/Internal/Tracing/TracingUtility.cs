@@ -16,7 +16,7 @@ namespace Intuit.Spc.Authorization.Internal.Tracing
       // found, it falls back to whatever the last frame reached.
       StackTrace stackTrace = new StackTrace();
       var callingTypeFullName = "";
-      for (var i = 0; i <= stackTrace.FrameCount; i++)
+      for (var i = 0; i < stackTrace.FrameCount; i++)
       {
         callingTypeFullName = stackTrace.GetFrame(i).GetMethod().ReflectedType.FullName;
         if (callingTypeFullName.Contains("Intuit.") && !(callingTypeFullName.Contains(".Tracing")))

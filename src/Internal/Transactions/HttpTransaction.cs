@@ -77,9 +77,13 @@ namespace Intuit.Spc.Authorization.Internal.Transactions
             // correlated by them.
             httpRequestMessage.Headers.Add("intuit_tid", Guid.NewGuid().ToString());
             httpRequestMessage.Headers.Add("intuit_locale", CultureInfo.CurrentCulture.ToString());
-            // RegionInfo throws for a neutral culture such as "en" or the invariant culture, which
-            // has no region.
-            httpRequestMessage.Headers.Add("intuit_country", new RegionInfo(CultureInfo.CurrentCulture.Name).TwoLetterISORegionName);
+            // A neutral culture such as "en" gives the region of its specific culture; the invariant
+            // culture has no region, so no country is sent.
+            string specificCultureName = CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name;
+            if (specificCultureName.Length > 0)
+            {
+                httpRequestMessage.Headers.Add("intuit_country", new RegionInfo(specificCultureName).TwoLetterISORegionName);
+            }
             httpRequestMessage.Headers.Add("intuit_device_info", DeviceInfoProvider.Instance.JsonText);
             httpRequestMessage.Headers.Add("intuit_deviceid", DeviceIdProvider.Instance.DeviceId);
             httpRequestMessage.Headers.Add("intuit_flowid", Guid.NewGuid().ToString());

@@ -89,7 +89,16 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
 
                 CustomTraceSource.Instance.Error(exception);
 
-                MessageBox.Show(owner, "An error occurred opening the Network Connectivity Diagnostics tool. Details: '" + exception.Message + "'", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                string message = "An error occurred opening the Network Connectivity Diagnostics tool. Details: '" + exception.Message + "'";
+                // The overload that takes an owner throws when the owner is null.
+                if (owner == null)
+                {
+                    MessageBox.Show(message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+                else
+                {
+                    MessageBox.Show(owner, message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             finally
             {

@@ -15,7 +15,7 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
             string escapedClassName = (className ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
             using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher("SELECT * FROM meta_class WHERE __CLASS = \"" + escapedClassName + "\""))
             {
-                ManagementObjectCollection coll = objSearcher.Get();
+                using ManagementObjectCollection coll = objSearcher.Get();
                 if (coll == null)
                 {
                     return false;
@@ -41,13 +41,16 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
             WqlObjectQuery query = new WqlObjectQuery("SELECT " + field + " FROM " + className);
             using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher(query))
             {
-                ManagementObjectCollection coll = objSearcher.Get();
+                using ManagementObjectCollection coll = objSearcher.Get();
                 if (coll != null
                     && coll.Count >= 1)
                 {
                     foreach (ManagementBaseObject oReturn in coll)
                     {
-                        ret = ((ManagementObject)oReturn)[field];
+                        using (oReturn)
+                        {
+                            ret = ((ManagementObject)oReturn)[field];
+                        }
                         break;
                     }
                 }

@@ -241,7 +241,7 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
                         }
                         else
                         {
-                            currentText += character;
+                            // Whitespace before the value is not part of it
                         }
                         break;
                     case ParsingMode.ExpectingAttributeQuotedValueEnd:

@@ -146,9 +146,8 @@ namespace Intuit.Spc.Authorization.Internal.Transactions.RequestAccessToken
 
         private static void ValidateRequestAccessTokenResponse(RequestAccessTokenResponse requestAccessTokenResponse)
         {
-            // Throws NullReferenceException instead of the invalid-value exception when token_type
-            // is absent.
-            if (requestAccessTokenResponse.TokenType.ToUpperInvariant() != "BEARER")
+            // An absent token_type is an invalid value too.
+            if (requestAccessTokenResponse.TokenType?.ToUpperInvariant() != "BEARER")
             {
                 throw AuthorizationException.CreateInvalidResponseValueException("token_type", requestAccessTokenResponse.TokenType);
             }
