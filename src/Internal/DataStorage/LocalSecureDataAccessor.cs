@@ -53,7 +53,7 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 					return;
 				}
 
-				// Prepare sempahore for all interactive users
+				// Prepare semaphore for all interactive users
 				var semaphoreSecurity = new SemaphoreSecurity();
 				var rule = new SemaphoreAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), SemaphoreRights.Modify | SemaphoreRights.Synchronize, AccessControlType.Allow);
 				semaphoreSecurity.AddAccessRule(rule);
@@ -272,8 +272,8 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 
 			using (var data = new MemoryStream())
 			{
-				var authorizationSeverHostBytes = Encoding.UTF8.GetBytes(AuthorizationServerHost);
-				data.Write(authorizationSeverHostBytes, 0, authorizationSeverHostBytes.Length);
+				var authorizationServerHostBytes = Encoding.UTF8.GetBytes(AuthorizationServerHost);
+				data.Write(authorizationServerHostBytes, 0, authorizationServerHostBytes.Length);
 
 				var appTokenBytes = Encoding.UTF8.GetBytes(AppToken);
 				data.Write(appTokenBytes, 0, appTokenBytes.Length);
@@ -287,9 +287,9 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 				data.Position = 0;
 
 				// Calculate hash
-				using (var sha256Prodvider = new SHA256Managed())
+				using (var sha256Provider = new SHA256Managed())
 				{
-					hashSource = sha256Prodvider.ComputeHash(data);
+					hashSource = sha256Provider.ComputeHash(data);
 				}
 			}
 			// Base64 encode the byte[]
