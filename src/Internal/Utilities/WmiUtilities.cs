@@ -49,7 +49,7 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
                     {
                         using (oReturn)
                         {
-                            ret = ((ManagementObject)oReturn)[field];
+                            ret = oReturn[field];
                         }
                         break;
                     }
@@ -58,11 +58,11 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
             }
         }
 
-        public static string QueryWmiText(string domain, string field)
+        public static string QueryWmiText(string className, string field)
         {
             // The cast throws InvalidCastException if the property is not a string. A null result
             // passes through as null.
-            return (string) QueryWmi(domain, field);
+            return (string) QueryWmi(className, field);
         }
     }
 }
