@@ -116,8 +116,7 @@ namespace Intuit.Spc.Authorization.Internal.DataStorage
 
             try
             {
-                SecureDataElement secureDataElement = (SecureDataElement)Deserialize(serializedSecureDataElement);
-                return secureDataElement;
+                return (SecureDataElement)Deserialize(serializedSecureDataElement);
             }
             catch (Exception exception)
             {

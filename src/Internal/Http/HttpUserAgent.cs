@@ -67,7 +67,7 @@ namespace Intuit.Spc.Authorization.Internal.Http
             // The file version can be null when the executable carries no version resource.
             if (currentProcess.MainModule.FileVersionInfo != null && currentProcess.MainModule.FileVersionInfo.FileVersion != null)
             {
-                currentProcessMainModuleVersionString = currentProcess.MainModule.FileVersionInfo.FileVersion.ToString();
+                currentProcessMainModuleVersionString = currentProcess.MainModule.FileVersionInfo.FileVersion;
             }
 
             currentProcessMainModuleVersionString = currentProcessMainModuleVersionString.RemoveWhitespace();

@@ -156,8 +156,7 @@ namespace Intuit.Spc.Authorization.Internal.Tracing
           throw new Exception("Too many parameter values provided");
         }
 
-        string methodInput = sb.ToString();
-        return methodInput;
+        return sb.ToString();
       }
       catch (Exception ex)
       {
