@@ -54,7 +54,7 @@ namespace Intuit.Spc.Authorization
 
                 // Always uses the financial data services screening context, together with this
                 // library's user-agent text.
-                RiskProfiler profilingParameter = RiskProfiler.Instance(mOfferingId, mIdentityEnvironment, RiskScreeningServiceContext.FinancialDataServices, Internal.Http.HttpUserAgent.Instance.Text);
+                RiskProfiler riskProfiler = RiskProfiler.Instance(mOfferingId, mIdentityEnvironment, RiskScreeningServiceContext.FinancialDataServices, Internal.Http.HttpUserAgent.Instance.Text);
                 RiskProfilingData riskProfilingData = RiskProfilingData.CreateInstance();
                 
 
@@ -62,7 +62,7 @@ namespace Intuit.Spc.Authorization
                 // message from the exception go into the payload, so the header is still produced.
                 try
                 {
-                    riskProfilingData.SessionId = await profilingParameter.RetrieveSessionIdAsync(false);
+                    riskProfilingData.SessionId = await riskProfiler.RetrieveSessionIdAsync(false);
                 }
                 catch (RiskProfilingException riskProfilingException)
                 {

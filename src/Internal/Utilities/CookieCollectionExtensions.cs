@@ -15,15 +15,15 @@ namespace Intuit.Spc.Authorization.Internal.Utilities
         /// </summary>
         public static string TextDescription(this CookieCollection cookieCollection)
         {
-            string s = "";
+            string description = "";
 
-            foreach (var x in cookieCollection)
+            foreach (var cookie in cookieCollection)
             {
                 // String concatenation in a loop copies the text each time, which is only suitable
                 // for small collections.
-                s += x.ToString() + "\r\n";
+                description += cookie.ToString() + "\r\n";
             }
-            return s;
+            return description;
         }
 
         #endregion
