@@ -12,7 +12,7 @@ namespace Intuit.Spc.Authorization.Internal.UX
   public partial class InactivityCountdownWindow : Window
   {
     private Timer mCountDownTimer;
-    private TimeSpan mCountdownStartTime;
+    private TimeSpan mCountdownTimeLeft;
 
     public event EventHandler StaySignedInEvent;
     public event EventHandler SignMeOutEvent;
@@ -21,7 +21,7 @@ namespace Intuit.Spc.Authorization.Internal.UX
     {
       InitializeComponent();
       this.Owner = System.Windows.Application.Current.MainWindow;
-      mCountdownStartTime = countdownTimespan;
+      mCountdownTimeLeft = countdownTimespan;
     }
 
     #region Count Down Timer
@@ -36,14 +36,14 @@ namespace Intuit.Spc.Authorization.Internal.UX
     private void UpdateTimer(object state)
     {
       // This runs off the UI thread, so every control access below goes through Dispatcher.Invoke.
-      mCountdownStartTime = mCountdownStartTime.Subtract(TimeSpan.FromSeconds(1));
+      mCountdownTimeLeft = mCountdownTimeLeft.Subtract(TimeSpan.FromSeconds(1));
 
       // The "mm" format shows only the minutes part, so 1:05:30 displays as 05:30.
-      this.Dispatcher.Invoke(() => timeLeftText.Text = string.Format("{0:mm\\:ss}", mCountdownStartTime));
+      this.Dispatcher.Invoke(() => timeLeftText.Text = string.Format("{0:mm\\:ss}", mCountdownTimeLeft));
           
 
       // Sign-out fires only when the remaining time equals exactly zero.
-      if(mCountdownStartTime == TimeSpan.Zero )
+      if(mCountdownTimeLeft == TimeSpan.Zero )
       {
         this.Dispatcher.Invoke(() => RaiseSignOutEvent(null));
       }
